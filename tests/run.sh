@@ -6,11 +6,14 @@ cd "$(dirname "$0")/.."
 dotnet build src/source/Autonomo.Setup -nologo -v q || exit 1
 exe=$PWD/src/source/Autonomo.Setup/bin/Debug/net48/AutonomoSetup.exe
 root=$(mktemp -d)
+trap 'rm -rf "$root"' EXIT
 passed=0 failed=0
 
-# setup ARG...: runs the exe; sets $code, $out, $err, and $log (the default log's text)
+# setup ARG...: runs the exe; sets $code, $out, $err, and $log (the default log's text).
+# The installer stand-in writes its arguments to $TMPDIR/installer-args. $registry, when set, is the registry to use.
 setup() {
-  export TMPDIR=$(mktemp -d -p "$root") && export MONO_REGISTRY_PATH=$TMPDIR/registry
+  export TMPDIR=$(mktemp -d -p "$root") && export MONO_REGISTRY_PATH=${registry:-$TMPDIR/registry}
+  export INSTALLER_ARGS_FILE=$TMPDIR/installer-args
   out=$(mono "$exe" "$@" 2>"$TMPDIR/stderr"); code=$?
   err=$(cat "$TMPDIR/stderr")
   log=$(cat "$TMPDIR/AutonomoSetup.log" 2>/dev/null)
@@ -39,6 +42,45 @@ mkdir -p "$logdir" && echo "an earlier run" > "$logdir/AutonomoSetup.log"
 setup --install FOO=1 LOGFILE="$logdir/x.log"
 log=$(cat "$logdir/AutonomoSetup.log")
 check "log file in LOGFILE's folder, fresh" '[[ ! -e $TMPDIR/AutonomoSetup.log && $log == *"starting (CLI)"* && $log == *"Setup exiting with code 10" && $log != *"an earlier run"* ]]'
+
+source stubs/start.sh
+release_up || exit 1
+trap 'release_down; rm -rf "$root"' EXIT
+manifest=$release/latest/manifest.json
+cp "$manifest" "$root/manifest.json"
+
+# jobs 1 and 9: both runtimes installed, the installer run with setup's arguments, then deleted
+setup --install "USERNAME=John Smith" CATEGORY=Retail
+expected=$'--install\nUSERNAME=John Smith\nCATEGORY=Retail'
+check "install runs the installer with the arguments" '[[ $code == 0 && $(cat $TMPDIR/installer-args) == "$expected" && ! -e $TMPDIR/AutonomoInstaller.exe
+  && $log == *".NET 8 Desktop Runtime installed successfully."* && $log == *".NET 10 Desktop Runtime installed successfully."* ]]'
+registry=$MONO_REGISTRY_PATH INSTALLER_EXIT_CODE=3 setup --uninstall
+check "uninstall returns the installer's failure code" '[[ $code == 3 && $(head -1 $TMPDIR/installer-args) == --uninstall
+  && $log == *".NET 8 Desktop Runtime: installed"* && $log == *".NET 10 Desktop Runtime: installed"* ]]'
+
+# job 6: self-update check
+sed -i "s/\"sha256\": \"[0-9a-f]*\"/\"sha256\": \"$(printf '0%.0s' {1..64})\"/" "$manifest"
+setup --install
+check "manifest hash differs exits 31" '[[ $code == 31 && $err == *"$url/AutonomoSetup.exe"* ]]'
+rm "$manifest"
+setup --install
+check "no manifest exits 30" '[[ $code == 30 && $err == *"Cannot reach releases.talvidex.com."* ]]'
+setup --install SKIPSETUPUPDATECHECK=1 INSTALLERURL="$url/AutonomoInstaller.exe"
+check "SKIPSETUPUPDATECHECK and INSTALLERURL run without a manifest" '[[ $code == 0 && -s $TMPDIR/installer-args ]]'
+
+# job 8: a manifest with no hash goes on, but with no installer.url there is nothing to download
+echo "{ \"setup\": { \"url\": \"$url/AutonomoSetup.exe\" } }" > "$manifest"
+setup --install
+check "no installer.url exits 50" '[[ $code == 50 && $log == *"No setup hash published"* && $err == *"does not contain installer.url"* ]]'
+cp "$root/manifest.json" "$manifest"
+setup --install INSTALLERURL="$url/latest/manifest.json"
+check "installer under 1 MiB exits 50" '[[ $code == 50 && $err == *"Downloaded file is too small"* && ! -e $TMPDIR/AutonomoInstaller.exe ]]'
+
+# job 7: a runtime that cannot be downloaded
+mv "$release/dotnet/8.0" "$root/dotnet8"
+setup --install
+check "missing .NET 8 runtime download exits 40" '[[ $code == 40 && $err == *".NET 8 Desktop Runtime installation failed."* ]]'
+mv "$root/dotnet8" "$release/dotnet/8.0"
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -59,9 +60,9 @@ namespace AutonomoSetup
         }
 
         private const string SingleInstanceMutexName = @"Local\Talvidex.Autonomo.Setup";
-        private const string Dotnet8RuntimeUrl = "https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x64.exe";
-        private const string Dotnet10RuntimeUrl = "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe";
-        private const string ManifestUrl = "https://releases.talvidex.com/latest/manifest.json";
+        private static readonly string Dotnet8RuntimeUrl = ConfigurationManager.AppSettings["Dotnet8RuntimeUrl"] ?? "https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x64.exe";
+        private static readonly string Dotnet10RuntimeUrl = ConfigurationManager.AppSettings["Dotnet10RuntimeUrl"] ?? "https://aka.ms/dotnet/10.0/windowsdesktop-runtime-win-x64.exe";
+        private static readonly string ManifestUrl = ConfigurationManager.AppSettings["ManifestUrl"] ?? "https://releases.talvidex.com/latest/manifest.json";
         private static readonly HashSet<string> ValidCommands = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "--install", "--uninstall"
