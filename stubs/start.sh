@@ -2,14 +2,16 @@
 # The start here: `stubs/start.sh [setup arguments…]` lays out a stand-in release folder for
 # releases.talvidex.com and the .NET runtime download host, serves it on 127.0.0.1 with
 # `python3 -m http.server`, points AutonomoSetup.exe.config at it, runs the built exe under Mono
-# with the arguments and exits with setup's code. Sourced (by the tests), it only defines
-# release_up and release_down.
+# with the arguments and stubs/kernel32.c preloaded, and exits with setup's code. Sourced (by the
+# tests), it only defines release_up and release_down.
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 exe=$stubs/../src/source/Autonomo.Setup/bin/Debug/net48/AutonomoSetup.exe
 
-# release_up: sets $release (the served folder), $url (its address) and $server
+# release_up: sets $release (the served folder), $url (its address), $server, and $kernel32 (for LD_PRELOAD)
 release_up() {
   release=$(mktemp -d)
+  kernel32=$release/libkernel32.so
+  gcc -shared -fPIC -o "$kernel32" "$stubs/kernel32.c" || return 1
   mkdir -p "$release/latest" "$release/dotnet/8.0" "$release/dotnet/10.0"
   mcs -out:"$release/AutonomoInstaller.exe" "$stubs/AutonomoInstaller.cs" || return 1
   truncate -s 1M "$release/AutonomoInstaller.exe"  # setup rejects a download under 1 MiB
@@ -48,7 +50,7 @@ release_down() {
 
 [[ ${BASH_SOURCE[0]} == "$0" ]] || return 0
 release_up || exit 1
-mono "$exe" "$@"
+LD_PRELOAD=$kernel32 mono "$exe" "$@"
 code=$?
 release_down
 exit $code

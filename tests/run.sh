@@ -6,7 +6,11 @@ cd "$(dirname "$0")/.."
 dotnet build src/source/Autonomo.Setup -nologo -v q || exit 1
 exe=$PWD/src/source/Autonomo.Setup/bin/Debug/net48/AutonomoSetup.exe
 root=$(mktemp -d)
-trap 'rm -rf "$root"' EXIT
+source stubs/start.sh
+release_up || exit 1
+trap 'release_down; kill $xvfb; rm -rf "$root"' EXIT
+manifest=$release/latest/manifest.json
+cp "$manifest" "$root/manifest.json"
 passed=0 failed=0
 
 # setup ARG...: runs the exe; sets $code, $out, $err, and $log (the default log's text).
@@ -14,7 +18,7 @@ passed=0 failed=0
 setup() {
   export TMPDIR=$(mktemp -d -p "$root") && export MONO_REGISTRY_PATH=${registry:-$TMPDIR/registry}
   export INSTALLER_ARGS_FILE=$TMPDIR/installer-args
-  out=$(mono "$exe" "$@" 2>"$TMPDIR/stderr"); code=$?
+  out=$(LD_PRELOAD=$kernel32 timeout 120 mono "$exe" "$@" 2>"$TMPDIR/stderr"); code=$?
   err=$(cat "$TMPDIR/stderr")
   log=$(cat "$TMPDIR/AutonomoSetup.log" 2>/dev/null)
 }
@@ -42,12 +46,6 @@ mkdir -p "$logdir" && echo "an earlier run" > "$logdir/AutonomoSetup.log"
 setup --install FOO=1 LOGFILE="$logdir/x.log"
 log=$(cat "$logdir/AutonomoSetup.log")
 check "log file in LOGFILE's folder, fresh" '[[ ! -e $TMPDIR/AutonomoSetup.log && $log == *"starting (CLI)"* && $log == *"Setup exiting with code 10" && $log != *"an earlier run"* ]]'
-
-source stubs/start.sh
-release_up || exit 1
-trap 'release_down; rm -rf "$root"' EXIT
-manifest=$release/latest/manifest.json
-cp "$manifest" "$root/manifest.json"
 
 # jobs 1 and 9: both runtimes installed, the installer run with setup's arguments, then deleted
 setup --install "USERNAME=John Smith" CATEGORY=Retail
@@ -81,6 +79,34 @@ mv "$release/dotnet/8.0" "$root/dotnet8"
 setup --install
 check "missing .NET 8 runtime download exits 40" '[[ $code == 40 && $err == *".NET 8 Desktop Runtime installation failed."* ]]'
 mv "$root/dotnet8" "$release/dotnet/8.0"
+
+# GUI mode, on a screen of its own. gui ARG... runs setup; with press=1, Return is pressed in its windows until it ends
+Xvfb -displayfd 3 3>"$root/display" 2>/dev/null &
+xvfb=$!
+until [ -s "$root/display" ]; do sleep 0.1; done
+export DISPLAY=:$(cat "$root/display")
+gui() {
+  [ -z "${press:-}" ] || { while sleep 0.5; do xdotool search --name "Talvidex Autonomo Setup" windowfocus key Return 2>/dev/null; done & }
+  setup "$@"
+  [ -z "${press:-}" ] || kill $!
+}
+
+# job 2: the window closes by itself when the installer succeeds
+gui CATEGORY=Retail LOGFILE="$root/gui/x.log"
+log=$(cat "$root/gui/AutonomoSetup.log")
+check "GUI run ends with the installer" '[[ $code == 0 && -e $TMPDIR/installer-args && $log == *"starting (GUI)"* && $log == *"GUI mode ignoring CLI-only options: CATEGORY"* ]]'
+INSTALLER_EXIT_CODE=3 gui
+check "GUI run returns the installer's failure code" '[[ $code == 3 && $log == *"Setup exiting with code 3" ]]'
+
+# job 3: an error is shown until OK, then setup ends with the step's code
+sed -i "s/\"sha256\": \"[0-9a-f]*\"/\"sha256\": \"$(printf '0%.0s' {1..64})\"/" "$manifest"
+press=1 gui
+check "GUI error exits with the step's code after OK" '[[ $code == 31 && $log == *"Setup exiting with code 31" ]]'
+cp "$root/manifest.json" "$manifest"
+
+# job 4 in GUI mode: a message box, then 10
+press=1 gui stray
+check "GUI stray word exits 10 after the message" '[[ $code == 10 && $log == *"Unknown argument: stray"* ]]'
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]

@@ -201,7 +201,7 @@ namespace AutonomoSetup
             var thread = new Thread(() =>
             {
                 result = RunSetupSteps(commandLine, form);
-                if (result.Success)
+                if (!form.IsDisposed)
                 {
                     form.Invoke(new MethodInvoker(() => form.Close()));
                 }
@@ -209,6 +209,7 @@ namespace AutonomoSetup
             thread.Start();
 
             Application.Run(form);
+            thread.Join();
             return result;
         }
 
@@ -226,7 +227,7 @@ namespace AutonomoSetup
                 if (form != null)
                 {
                     form.ShowError(msg);
-                    while (form.Visible) Thread.Sleep(100);
+                    while (!form.IsDisposed) Thread.Sleep(100);
                 }
             };
 
