@@ -4,13 +4,18 @@
 set -u
 cd "$(dirname "$0")/.."
 dotnet build src/source/Autonomo.Setup -nologo -v q || exit 1
-exe=$PWD/src/source/Autonomo.Setup/bin/Debug/net48/AutonomoSetup.exe
 root=$(mktemp -d)
 source stubs/start.sh
 release_up || exit 1
+# GUI runs get a screen of their own
+Xvfb -displayfd 3 3>"$root/display" 2>/dev/null &
+xvfb=$!
 trap 'release_down; kill $xvfb; rm -rf "$root"' EXIT
+until [ -s "$root/display" ]; do sleep 0.1; done
+export DISPLAY=:$(cat "$root/display")
 manifest=$release/latest/manifest.json
 cp "$manifest" "$root/manifest.json"
+sed "s/\"sha256\": \"[0-9a-f]*\"/\"sha256\": \"$(printf '0%.0s' {1..64})\"/" "$manifest" > "$root/outdated.json"
 passed=0 failed=0
 
 # setup ARG...: runs the exe; sets $code, $out, $err, and $log (the default log's text).
@@ -57,7 +62,7 @@ check "uninstall returns the installer's failure code" '[[ $code == 3 && $(head 
   && $log == *".NET 8 Desktop Runtime: installed"* && $log == *".NET 10 Desktop Runtime: installed"* ]]'
 
 # job 6: self-update check
-sed -i "s/\"sha256\": \"[0-9a-f]*\"/\"sha256\": \"$(printf '0%.0s' {1..64})\"/" "$manifest"
+cp "$root/outdated.json" "$manifest"
 setup --install
 check "manifest hash differs exits 31" '[[ $code == 31 && $err == *"$url/AutonomoSetup.exe"* ]]'
 rm "$manifest"
@@ -80,11 +85,7 @@ setup --install
 check "missing .NET 8 runtime download exits 40" '[[ $code == 40 && $err == *".NET 8 Desktop Runtime installation failed."* ]]'
 mv "$root/dotnet8" "$release/dotnet/8.0"
 
-# GUI mode, on a screen of its own. gui ARG... runs setup; with press=1, Return is pressed in its windows until it ends
-Xvfb -displayfd 3 3>"$root/display" 2>/dev/null &
-xvfb=$!
-until [ -s "$root/display" ]; do sleep 0.1; done
-export DISPLAY=:$(cat "$root/display")
+# gui ARG...: setup in GUI mode; with press=1, Return is pressed in its windows until it ends
 gui() {
   [ -z "${press:-}" ] || { while sleep 0.5; do xdotool search --name "Talvidex Autonomo Setup" windowfocus key Return 2>/dev/null; done & }
   setup "$@"
@@ -99,7 +100,7 @@ INSTALLER_EXIT_CODE=3 gui
 check "GUI run returns the installer's failure code" '[[ $code == 3 && $log == *"Setup exiting with code 3" ]]'
 
 # job 3: an error is shown until OK, then setup ends with the step's code
-sed -i "s/\"sha256\": \"[0-9a-f]*\"/\"sha256\": \"$(printf '0%.0s' {1..64})\"/" "$manifest"
+cp "$root/outdated.json" "$manifest"
 press=1 gui
 check "GUI error exits with the step's code after OK" '[[ $code == 31 && $log == *"Setup exiting with code 31" ]]'
 cp "$root/manifest.json" "$manifest"
