@@ -5,7 +5,7 @@
 # with the arguments and stubs/kernel32.c preloaded, and exits with setup's code. Sourced (by the
 # tests), it only defines release_up and release_down.
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-exe=$stubs/../src/source/Autonomo.Setup/bin/Debug/net48/AutonomoSetup.exe
+exe=$stubs/../src/AutonomoSetup/bin/Debug/net48/AutonomoSetup.exe
 
 # release_up: sets $release (the served folder), $url (its address), $server, and $kernel32 (for LD_PRELOAD)
 release_up() {

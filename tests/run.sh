@@ -3,7 +3,7 @@
 # then the rules and error paths those jobs rest on. Each run has its own temp folder and registry.
 set -u
 cd "$(dirname "$0")/.."
-dotnet build src/source/Autonomo.Setup -nologo -v q || exit 1
+dotnet build src/AutonomoSetup -nologo -v q || exit 1
 root=$(mktemp -d)
 source stubs/start.sh
 release_up || exit 1
