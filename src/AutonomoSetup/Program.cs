@@ -670,14 +670,13 @@ namespace AutonomoSetup
         private static SetupOptions ParseSetupOptions(ParsedCommandLine commandLine)
         {
             var options = new SetupOptions();
-            var options2 = commandLine.Options;
 
-            if (options2.TryGetValue("SKIPSETUPUPDATECHECK", out string skip) && IsTruthy(skip))
+            if (commandLine.Options.TryGetValue("SKIPSETUPUPDATECHECK", out string skip) && IsTruthy(skip))
             {
                 options.SkipSetupUpdateCheck = true;
             }
 
-            if (options2.TryGetValue("INSTALLERURL", out string url))
+            if (commandLine.Options.TryGetValue("INSTALLERURL", out string url))
             {
                 options.InstallerUrlOverride = url;
             }
